@@ -32,18 +32,15 @@ namespace BepInEx
     }
 
     /// <summary>
-    /// Declares another plugin that must load first; the stand-in loader keeps the GUID only so
-    /// the host can see what was asked for.
+    /// Declares another plugin that must load first. The stand-in host loads this plugin alone,
+    /// so there is no load order to keep.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         public BepInDependency(string guid)
         {
-            Guid = guid;
         }
-
-        public string Guid { get; }
     }
 
     /// <summary>

@@ -41,7 +41,6 @@ namespace Unity.Netcode
     {
         public bool IsServer => IsHostMachine;
         public bool IsOwner => IsHostMachine;
-        public bool IsHost => IsHostMachine;
 
         private static bool IsHostMachine => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
 

@@ -91,11 +91,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public class ScriptableObject : Object
@@ -165,24 +160,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            T[] all = GetComponentsInChildren<T>();
-            return all.Length > 0 ? all[0] : default;
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            var found = new List<T>();
-            foreach (Component c in Components)
-            {
-                if (c is T t) found.Add(t);
-            }
-            for (int i = 0; i < transform.childCount; i++)
-                found.AddRange(transform.GetChild(i).gameObject.GetComponentsInChildren<T>());
-            return found.ToArray();
-        }
-
         public static GameObject[] FindGameObjectsWithTag(string tag) =>
             World.Objects.FindAll(go => go.activeInHierarchy && go.tag == tag).ToArray();
 
@@ -216,7 +193,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
     }
 
     public class Behaviour : Component
@@ -257,7 +233,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] private Transform _parent;
         [NonSerialized] private readonly List<Transform> _children = new List<Transform>();
@@ -269,7 +245,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value); }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 

@@ -129,9 +129,6 @@ namespace UnityEngine
         public void SetTexture(string property, Texture texture) { _textures[property] = texture; }
         public void SetColor(string property, Color color) { _colors[property] = color; }
         public void SetFloat(string property, float value) { _floats[property] = value; }
-        public Texture GetTexture(string property) => _textures.TryGetValue(property, out Texture t) ? t : null;
-        public Color GetColor(string property) => _colors.TryGetValue(property, out Color c) ? c : default;
-        public float GetFloat(string property) => _floats.TryGetValue(property, out float f) ? f : 0f;
     }
 
     public class Renderer : Component
@@ -140,8 +137,6 @@ namespace UnityEngine
         public Material sharedMaterial;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
-
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -149,8 +144,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class AudioClip : Object
@@ -238,7 +231,6 @@ namespace UnityEngine.AI
         [NonSerialized] private bool _hasPath;
 
         public Vector3 destination { get => _destination; set => SetDestination(value); }
-        public Vector3 velocity { get; private set; }
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
         public bool pathPending => false;
 
@@ -254,23 +246,14 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            _hasPath = false;
-            return true;
-        }
-
         internal void Walk(float deltaTime)
         {
-            velocity = Vector3.zero;
             if (!_hasPath || deltaTime <= 0f) return;
             Vector3 from = transform.position;
             Vector3 to = Vector3.MoveTowards(from, _destination, speed * deltaTime);
             transform.position = to;
             if (to == _destination) _hasPath = false;
             Vector3 step = to - from;
-            velocity = step / deltaTime;
             step.y = 0f;
             if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
         }

@@ -87,6 +87,9 @@ namespace EvilTim.Tests
                 Round.Wait(Frame);
                 Assert.NotNull(Spawn(5f));
                 Round.Wait(Frame);
+                Assert.NotNull(Round.Spawn(true, new Vector3(200f, 0f, 0f)));
+                Round.Wait(Frame);
+                Assert.Equal(2, TimContent.InsideType.MaxCount);
                 Assert.Equal(1, TimContent.OutsideType.MaxCount);
             }
             finally

@@ -18,6 +18,21 @@ namespace EvilTim.Tests
 
         private bool Said(string text) => Lines.Any(l => l.Contains(text));
 
+        /// <summary>
+        /// Both players step outside, out of his reach: he keeps his state until his timeout runs
+        /// out, then calms down.
+        /// </summary>
+        private void CalmsWhenPlayersLeave(EvilTimAI ai, float keeps, float calmsWithin)
+        {
+            int state = ai.currentBehaviourStateIndex;
+            Round.Move(0, new Vector3(0f, 0f, 4f), true);
+            Round.Move(1, new Vector3(0f, 0f, 4f), true);
+            Round.Wait(keeps);
+            Assert.Equal(state, ai.currentBehaviourStateIndex);
+            Round.Wait(calmsWithin);
+            Assert.Equal(EvilTimAI.StateNormal, ai.currentBehaviourStateIndex);
+        }
+
         /// <summary>Job 1: assets parsed, settings written, both types registered on one bestiary entry.</summary>
         [Fact]
         public void Load()
@@ -138,12 +153,7 @@ namespace EvilTim.Tests
             Assert.Same(Local, ai.targetPlayer);
             Assert.True(Said("voice: EvilTim_time_to_die") || Said("voice: EvilTim_whatthehell"));
 
-            Round.Move(0, new Vector3(0f, 0f, 4f), true);
-            Round.Move(1, new Vector3(0f, 0f, 4f), true);
-            Round.Wait(2.5f);
-            Assert.Equal(EvilTimAI.StateAggressive, ai.currentBehaviourStateIndex);
-            Round.Wait(2f);
-            Assert.Equal(EvilTimAI.StateNormal, ai.currentBehaviourStateIndex);
+            CalmsWhenPlayersLeave(ai, 2.5f, 2f);
         }
 
         /// <summary>Job 7: after the aggressive duration he runs the nearest player down for double damage, until the timeout calms him.</summary>
@@ -165,12 +175,7 @@ namespace EvilTim.Tests
             Assert.True(WaitUntil(() => Local.health < 100, 3f));
             Assert.Equal(60, Local.health);
 
-            Round.Move(0, new Vector3(0f, 0f, 4f), true);
-            Round.Move(1, new Vector3(0f, 0f, 4f), true);
-            Round.Wait(11f);
-            Assert.Equal(EvilTimAI.StateMaxFreak, ai.currentBehaviourStateIndex);
-            Round.Wait(1.5f);
-            Assert.Equal(EvilTimAI.StateNormal, ai.currentBehaviourStateIndex);
+            CalmsWhenPlayersLeave(ai, 11f, 1.5f);
         }
 
         /// <summary>Job 8: a kill calms him, and he ignores players in sight for the calm period.</summary>

@@ -31,9 +31,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     /// <summary>
     /// A destroyed object compares equal to null, so that callers holding a stale reference see it
     /// gone, as in the engine.
@@ -53,14 +50,6 @@ namespace UnityEngine
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Cloner.Clone(go, null, null);
-            var c = (Component)(Object)original;
-            GameObject copy = Cloner.Clone(c.gameObject, null, null);
-            return (T)(Object)copy.GetComponent(c.GetType());
-        }
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             Cloner.Clone(original, position, rotation);
@@ -106,8 +95,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -189,10 +176,8 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
     }
 
     public class Behaviour : Component
@@ -242,7 +227,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform parent => _parent;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
 
@@ -262,7 +247,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
@@ -272,8 +256,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         /// <summary>
         /// Moving an object under an active parent wakes it, as activating it would.
@@ -389,14 +371,14 @@ namespace UnityEngine
     /// </summary>
     internal static class Cloner
     {
-        public static GameObject Clone(GameObject original, Vector3? position, Quaternion? rotation)
+        public static GameObject Clone(GameObject original, Vector3 position, Quaternion rotation)
         {
             var map = new Dictionary<Object, Object>();
             World.Holding++;
             GameObject copy = CopyTree(original, map);
             copy.name = original.name + "(Clone)";
-            if (position.HasValue) copy.transform.position = position.Value;
-            if (rotation.HasValue) copy.transform.rotation = rotation.Value;
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
             foreach (KeyValuePair<Object, Object> pair in map)
             {
                 if (pair.Key is Component && !(pair.Key is Transform)) CopyFields(pair.Key, pair.Value, map);
@@ -428,8 +410,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// The engine keeps all of its own components' state and the public (or SerializeField)
-        /// fields of scripts.
+        /// The engine keeps all of its own components' state and the public fields of scripts.
         /// </summary>
         private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
@@ -439,7 +420,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsNotSerialized || f.IsInitOnly) continue;
-                    if (!engine && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+                    if (!engine && !f.IsPublic) continue;
                     f.SetValue(to, CopyValue(f.GetValue(from), map));
                 }
             }

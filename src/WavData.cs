@@ -74,6 +74,8 @@ namespace EvilTim
 
                 // A trailing partial frame is dropped so the frame count stays whole.
                 int count = pcm.Length / 2 / channels * channels;
+                // An AudioClip needs at least one frame, so an empty clip is skipped like any other.
+                if (count == 0) throw new InvalidDataException("no samples");
                 var samples = new float[count];
                 for (int i = 0; i < count; i++) samples[i] = (short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)) / 32768f;
                 return new WavData { Channels = channels, Rate = rate, Samples = samples };

@@ -54,7 +54,7 @@ namespace EvilTim.Tests
             }
         }
 
-        /// <summary>Stereo 16-bit PCM decodes past other chunks; anything else throws.</summary>
+        /// <summary>Stereo 16-bit PCM decodes past other chunks; anything else, or no samples, throws.</summary>
         [Fact]
         public void WavParseDecodesStereoPcmAndRejectsOtherData()
         {
@@ -66,6 +66,7 @@ namespace EvilTim.Tests
             Assert.Throws<InvalidDataException>(() => WavData.Parse(System.Text.Encoding.ASCII.GetBytes("not a wave file at all")));
             Assert.Throws<InvalidDataException>(() => WavData.Parse(Wav(1, 8, 0, 0)));
             Assert.Throws<InvalidDataException>(() => WavData.Parse(Wav(3, 16, 0, 0)));
+            Assert.Throws<InvalidDataException>(() => WavData.Parse(Wav(1, 16)));
         }
 
         /// <summary>Live Tims of either type count against one cap that both types share.</summary>

@@ -120,12 +120,28 @@ public enum CauseOfDeath
 }
 
 /// <summary>
+/// The game's managers: the live one is reachable as Instance while it exists.
+/// </summary>
+public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T>
+{
+    public static T Instance { get; private set; }
+
+    private void Awake()
+    {
+        Instance = (T)this;
+    }
+
+    private void OnDestroy()
+    {
+        if (Instance == this) Instance = null;
+    }
+}
+
+/// <summary>
 /// The round: its players and the layers that block sight.
 /// </summary>
-public class StartOfRound : MonoBehaviour
+public class StartOfRound : Singleton<StartOfRound>
 {
-    public static StartOfRound Instance { get; private set; }
-
     public PlayerControllerB[] allPlayerScripts = new PlayerControllerB[0];
     public int collidersAndRoomMaskAndDefault;
 
@@ -147,77 +163,31 @@ public class StartOfRound : MonoBehaviour
             return anyone;
         }
     }
-
-    private void Awake()
-    {
-        Instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
 }
 
 /// <summary>
 /// The level's AI nodes, inside the facility and outside on the moon.
 /// </summary>
-public class RoundManager : MonoBehaviour
+public class RoundManager : Singleton<RoundManager>
 {
-    public static RoundManager Instance { get; private set; }
-
     public GameObject[] insideAINodes;
     public GameObject[] outsideAINodes;
-
-    private void Awake()
-    {
-        Instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
 }
 
 /// <summary>
 /// Knows which player is the one playing on this machine.
 /// </summary>
-public class GameNetworkManager : MonoBehaviour
+public class GameNetworkManager : Singleton<GameNetworkManager>
 {
-    public static GameNetworkManager Instance { get; private set; }
-
     public PlayerControllerB localPlayerController;
-
-    private void Awake()
-    {
-        Instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
 }
 
 /// <summary>
 /// Holds the mixer that world sounds are routed through.
 /// </summary>
-public class SoundManager : MonoBehaviour
+public class SoundManager : Singleton<SoundManager>
 {
-    public static SoundManager Instance { get; private set; }
-
     public AudioMixer diageticMixer;
-
-    private void Awake()
-    {
-        Instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
 }
 
 public static class WalkieTalkie

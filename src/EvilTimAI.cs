@@ -330,7 +330,7 @@ public class EvilTimAI : EnemyAI
     public void SetStateClientRpc(int state)
     {
         // Clamped so a bad value cannot index past the four states.
-        ApplyState(Mathf.Clamp(state, 0, 3));
+        ApplyState(Mathf.Clamp(state, StateNormal, StateMaxFreak));
     }
 
     [ClientRpc]

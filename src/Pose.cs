@@ -7,9 +7,9 @@ namespace EvilTim
     /// </summary>
     public sealed class Pose
     {
-        public readonly float[] X = new float[18];
-        public readonly float[] Y = new float[18];
-        public readonly float[] Z = new float[18];
+        public readonly float[] X = new float[(int)Joint.Count];
+        public readonly float[] Y = new float[(int)Joint.Count];
+        public readonly float[] Z = new float[(int)Joint.Count];
         public float HipsDrop;
         public float RootPitch;
         public float RootLift;

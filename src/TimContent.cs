@@ -208,7 +208,7 @@ namespace EvilTim
             visual.ai = ai;
             visual.poseRoot = poseRoot.transform;
             // There are 18 slots, matching the 18 joint entries of Pose.
-            visual.joints = new Transform[18];
+            visual.joints = new Transform[(int)Joint.Count];
 
             var bodies = new System.Collections.Generic.List<MeshRenderer>();
             var made = new Transform[TimAssets.Parts.Count];
@@ -242,11 +242,11 @@ namespace EvilTim
             visual.bodyRenderers = bodies.ToArray();
 
             // mouth anchor; falls back to the pose root when the joint is missing
-            Transform body = visual.joints[2];
-            // Slot 2 is the joint the poses turn as the head, so the mouth moves with it.
+            Transform head = visual.joints[(int)Joint.Head];
+            // The mouth hangs off the joint the poses turn as the head, so it moves with it.
             var mouth = new GameObject("Mouth");
             mouth.layer = EnemiesLayer;
-            mouth.transform.SetParent(body != null ? body : poseRoot.transform, false);
+            mouth.transform.SetParent(head != null ? head : poseRoot.transform, false);
             mouth.transform.localPosition = new Vector3(0f, 0.066f, 0.105f);
             visual.mouth = mouth.transform;
 

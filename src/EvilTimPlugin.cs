@@ -131,9 +131,9 @@ namespace EvilTim
                 {
                     // Resource names carry their folder path as dots. For example,
                     // "EvilTim.Assets.Barf.wav" yields the clip name "barf".
-                    string upper = name.Substring(0, name.Length - 4);
-                    int dot = upper.LastIndexOf('.');
-                    string clip = (dot >= 0 ? upper.Substring(dot + 1) : upper).ToLowerInvariant();
+                    string withoutExtension = name.Substring(0, name.Length - 4);
+                    int dot = withoutExtension.LastIndexOf('.');
+                    string clip = (dot >= 0 ? withoutExtension.Substring(dot + 1) : withoutExtension).ToLowerInvariant();
                     // A broken voice clip is logged and skipped. Model or texture errors propagate
                     // and disable the mod.
                     try

@@ -180,7 +180,7 @@ namespace EvilTim
         {
             using (System.IO.BinaryReader r = new System.IO.BinaryReader(new System.IO.MemoryStream(d)))
             {
-                if (r.ReadByte() != (byte)'E' || r.ReadByte() != (byte)'T' || r.ReadByte() != (byte)'I' || r.ReadByte() != (byte)'M')
+                if (r.ReadByte() != 'E' || r.ReadByte() != 'T' || r.ReadByte() != 'I' || r.ReadByte() != 'M')
                     throw new System.IO.InvalidDataException("tim.bin: bad header");
                 r.ReadUInt16();
                 int parts = r.ReadUInt16();

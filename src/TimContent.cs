@@ -109,8 +109,7 @@ namespace EvilTim
         /// </summary>
         public static void AssignTypeAudio()
         {
-            var setting = Plugin.Cfg.HurtSound.Value;
-            int[] hurt = TimAssets.ResolveClips(setting, "Hurt sound");
+            int[] hurt = TimAssets.ResolveClips(Plugin.Cfg.HurtSound.Value, "Hurt sound");
             // Only the first resolved clip is used. With none, both types get null and have no
             // hurt voice.
             AudioClip clip = hurt.Length > 0 ? TimAssets.GetClip(hurt[0]) : null;
